@@ -1,0 +1,7 @@
+namespace InstallerCustomActions.Actions
+{
+    public interface IClipboardReader
+    {
+        string GetText();
+    }
+}

@@ -1,0 +1,7 @@
+namespace InstallerCustomActions.Actions
+{
+    public interface IDriveInfoProvider
+    {
+        long GetAvailableFreeSpace(string driveLetter);
+    }
+}

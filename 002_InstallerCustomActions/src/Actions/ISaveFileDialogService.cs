@@ -1,0 +1,7 @@
+namespace InstallerCustomActions.Actions
+{
+    public interface ISaveFileDialogService
+    {
+        string ShowDialogAndGetFilename();
+    }
+}

@@ -1,0 +1,8 @@
+namespace InstallerCustomActions.Helpers
+{
+    public interface IFileVersionInfo
+    {
+        string FileVersion { get; }
+        string ProductVersion { get; }
+    }
+}

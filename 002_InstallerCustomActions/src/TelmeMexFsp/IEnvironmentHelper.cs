@@ -1,0 +1,9 @@
+using System;
+
+namespace InstallerCustomActions.TelmeMexFsp
+{
+    public interface IEnvironmentHelper
+    {
+        string GetFolderPath(Environment.SpecialFolder folder);
+    }
+}

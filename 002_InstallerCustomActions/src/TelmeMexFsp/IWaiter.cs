@@ -1,0 +1,7 @@
+namespace InstallerCustomActions.TelmeMexFsp
+{
+    public interface IWaiter
+    {
+        void Sleep(int milliseconds);
+    }
+}
