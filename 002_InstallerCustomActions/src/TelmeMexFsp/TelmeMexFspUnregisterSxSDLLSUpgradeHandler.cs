@@ -37,7 +37,7 @@ namespace InstallerCustomActions.TelmeMexFsp
             {
                 if (hMsi != 0)
                 {
-                    MsiSession.MsiHelper.CloseHandle(hMsi);
+                    MsiHelper.CloseHandle(hMsi);
                 }
             }
         }

@@ -1,7 +1,7 @@
 using System.Diagnostics;
 using System.IO;
 using CDM.Link;
-using Control;
+using static CDM.Control.Control;
 using Lanlalor.Cdm.Ui;
 
 namespace CDM.Control;
