@@ -136,7 +136,7 @@ namespace InstallerCustomActions.TelmeMexFsp
                         string checkDLLPath = Path.Combine(curTempFolder, "TelmeMexFsp-x64.dll");
                         if (fs.FileExists(checkDLLPath))
                         {
-                            return iamFspTempDir;
+                            return curTempFolder;
                         }
                     }
                 }
