@@ -53,6 +53,7 @@ namespace Tests
         {
             Work = Directory.CreateTempSubdirectory("cdm-test-").FullName;
             Environment.CurrentDirectory = Work;
+            Environment.SetEnvironmentVariable("CDM_REGISTRY_ROOT", Path.Combine(Work, "registry"));
             string stubs = Path.Combine(RepoRoot, "stubs", "bin");
             string path = Environment.GetEnvironmentVariable("PATH") ?? "";
             if (!path.StartsWith(stubs))

@@ -20,7 +20,7 @@ namespace InstallerCustomActions.CoAuthHandler
             try
             {
                 session = MsiSessionFactory.CreateSession(msiHandle);
-                var registryHelper = new RegistryHelper();
+                var registryHelper = new RegistryHelper(Registry.CurrentUser);
                 return ExecuteInternal(session, registryHelper);
             }
             catch (Exception ex)

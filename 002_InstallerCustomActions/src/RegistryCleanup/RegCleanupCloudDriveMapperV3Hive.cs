@@ -64,16 +64,15 @@ namespace InstallerCustomActions.RegistryCleanup
                         continue;
                     }
 
-                    // Check and preserve LogLevel if it matches the specified values
-                    var logLevelKey = $@"{fullKeyPath}\LogLevel";
+                    // Check and preserve the product key's LogLevel value if it is Debug or Trace
                     string preservedLogLevel = null;
                     bool preserveLogLevel = false;
 
-                    if (registryHelper.KeyExists(logLevelKey))
+                    if (registryHelper.KeyExists(fullKeyPath))
                     {
                         // If nothing is read, ?. gives null, which matches neither level, so
                         // nothing is preserved.
-                        preservedLogLevel = registryHelper.GetRegistryValue(logLevelKey, null)?.ToString();
+                        preservedLogLevel = registryHelper.GetRegistryValue(fullKeyPath, "LogLevel")?.ToString();
                         if (preservedLogLevel == "Debug" || preservedLogLevel == "Trace")
                         {
                             preserveLogLevel = true;

@@ -35,7 +35,7 @@ namespace InstallerCustomActions.RegistryCleanup
                 session = new MsiSession(msiHandle);
 
                 // Instantiate the class with the registry helper
-                RegCleanupHKEYUsersAllUsersIdentitySessionKeys handler = new RegCleanupHKEYUsersAllUsersIdentitySessionKeys(new RegistryHelper());
+                RegCleanupHKEYUsersAllUsersIdentitySessionKeys handler = new RegCleanupHKEYUsersAllUsersIdentitySessionKeys(new RegistryHelper(Microsoft.Win32.Registry.Users));
 
                 return handler.CleanupRegistryKeysInternal(session);
             }
@@ -85,12 +85,12 @@ namespace InstallerCustomActions.RegistryCleanup
 
                         // Identity and SessionData are removed before the AutoAuth check, so they
                         // are deleted even when the product key is kept.
-                        DeleteSubKeyIfExists(key, "Identity", session, userSubKey);
-                        DeleteSubKeyIfExists(key, "SessionData", session, userSubKey);
+                        DeleteSubKeyIfExists(key, $@"{registryPath}\Identity", session, userSubKey);
+                        DeleteSubKeyIfExists(key, $@"{registryPath}\SessionData", session, userSubKey);
 
-                        // The whole product key is deleted only when opening AutoAuth through the
-                        // helper returns null. Otherwise the rest of the key stays.
-                        using (var autoAuthKey = _registryHelper.OpenSubKey("AutoAuth", false)) // Check if AutoAuth exists
+                        // The whole product key is deleted only when the user's product key has no
+                        // AutoAuth subkey. Otherwise the rest of the key stays.
+                        using (var autoAuthKey = _registryHelper.OpenSubKey($@"{registryPath}\AutoAuth", false)) // Check if AutoAuth exists
                         {
                             if (autoAuthKey == null)
                             {
@@ -114,8 +114,8 @@ namespace InstallerCustomActions.RegistryCleanup
         }
 
         /// <summary>
-        /// Opens the named key through the helper with write access and deletes that name's tree
-        /// only if it opens. A missing key is a silent no-op.
+        /// Opens the key at that path (below the user's product key) with write access and deletes
+        /// its tree only if it opens. A missing key is a silent no-op.
         /// </summary>
         private void DeleteSubKeyIfExists(IRegistryKey parentKey, string subKeyName, IMsiSession session, string userSubKey)
         {

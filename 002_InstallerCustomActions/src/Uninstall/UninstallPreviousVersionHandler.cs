@@ -24,6 +24,22 @@ namespace InstallerCustomActions.Uninstall
             _processFactory = processFactory ?? throw new ArgumentNullException(nameof(processFactory));
         }
 
+        public static int Execute(string msiHandle)
+        {
+            IMsiSession session = null;
+            try
+            {
+                session = MsiSessionFactory.CreateSession(msiHandle);
+                var handler = new UninstallPreviousVersionHandler(new RegistryHelper(), new ProcessFactory());
+                return handler.UninstallPreviousVersion(session);
+            }
+            catch (Exception ex)
+            {
+                session?.Log("Unhandled exception: " + ex.Message, MsiSession.InstallMessage.ERROR);
+                return 1;
+            }
+        }
+
         public int UninstallPreviousVersion(IMsiSession session)
         {
             try
