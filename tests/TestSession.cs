@@ -64,6 +64,13 @@ namespace Tests
 
         protected string Work { get; }
 
+        // A program as its own project built it, in the configuration of these tests.
+        public static string Built(string projectFolder, string program)
+        {
+            string configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
+            return Path.Combine(RepoRoot, projectFolder, "bin", configuration, "net10.0", program);
+        }
+
         protected string Make(string relativePath, bool file = false)
         {
             string path = Path.Combine(Work, relativePath);
