@@ -103,7 +103,7 @@ namespace Microsoft.Win32
 
         public string[] GetSubKeyNames()
         {
-            return Directory.Exists(FullPath) ? Directory.GetDirectories(FullPath).Select(Path.GetFileName).ToArray()! : Array.Empty<string>();
+            return Directory.Exists(FullPath) ? Directory.GetDirectories(FullPath).Select(folder => Path.GetFileName(folder)).ToArray() : Array.Empty<string>();
         }
 
         public string[] GetValueNames()
