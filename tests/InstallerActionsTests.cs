@@ -73,12 +73,15 @@ namespace Tests
         }
 
         [Fact]
-        public void CleanUpWebView2Binaries_DeletesWebView2Folder()
+        public void CleanUpWebView2Binaries_EndsCloudDriveMapperAndDeletesWebView2Folder()
         {
             string webView2 = Make("App/WebView2/EBWebView");
+            File.Copy("/bin/sleep", Path.Combine(Work, "CloudDriveMapper"));
+            using var cloudDriveMapper = System.Diagnostics.Process.Start(Path.Combine(Work, "CloudDriveMapper"), "60");
             TestSession.Use(("APPDIR", Path.Combine(Work, "App")));
 
             Assert.Equal(0, CleanUpWebView2Binaries.Execute("1"));
+            Assert.True(cloudDriveMapper.WaitForExit(5000));
             Assert.False(Directory.Exists(webView2));
             Assert.True(Directory.Exists(Path.Combine(Work, "App")));
         }

@@ -3,6 +3,7 @@
  * One installer session whose properties live in memory; every logged message and every property
  * change is printed to standard output. Strings are the installer's UTF-16.
  */
+#include <pthread.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -19,6 +20,7 @@ static WCHAR *names[MAX_ITEMS], *values[MAX_ITEMS];
 static int property_count;
 static WCHAR *records[MAX_ITEMS]; /* field 0 of each open record; slot i is handle i + 1000 */
 static int record_open[MAX_ITEMS];
+static pthread_mutex_t records_lock = PTHREAD_MUTEX_INITIALIZER; /* actions may log from several threads */
 
 static size_t wlen(const WCHAR *s) { size_t n = 0; while (s && s[n]) n++; return n; }
 
@@ -99,9 +101,12 @@ unsigned int MsiSetPropertyW(unsigned int hInstall, const WCHAR *szName, const W
 unsigned int MsiCreateRecord(unsigned int cParams)
 {
     (void)cParams;
-    for (int i = 0; i < MAX_ITEMS; i++)
-        if (!record_open[i]) { record_open[i] = 1; records[i] = NULL; return i + 1000; }
-    return 0;
+    unsigned int handle = 0;
+    pthread_mutex_lock(&records_lock);
+    for (int i = 0; i < MAX_ITEMS && !handle; i++)
+        if (!record_open[i]) { record_open[i] = 1; records[i] = NULL; handle = i + 1000; }
+    pthread_mutex_unlock(&records_lock);
+    return handle;
 }
 
 unsigned int MsiRecordSetStringW(unsigned int hRecord, unsigned int iField, const WCHAR *szValue)
@@ -118,10 +123,12 @@ int MsiProcessMessage(unsigned int hInstall, int eMessageType, unsigned int hRec
     int i = (int)hRecord - 1000;
     if (i < 0 || i >= MAX_ITEMS || !record_open[i]) return -1;
     const char *kind = eMessageType == 0x01000000 ? "ERROR" : eMessageType == 0x02000000 ? "WARNING" : "INFO";
+    pthread_mutex_lock(&records_lock);
     printf("[msi] %s: ", kind);
     print(records[i]);
     printf("\n");
     fflush(stdout);
+    pthread_mutex_unlock(&records_lock);
     return 1; /* IDOK */
 }
 
@@ -129,8 +136,10 @@ unsigned int MsiCloseHandle(unsigned int hAny)
 {
     int i = (int)hAny - 1000;
     if (i < 0 || i >= MAX_ITEMS || !record_open[i]) return ERROR_INVALID_HANDLE;
+    pthread_mutex_lock(&records_lock);
     free(records[i]);
     records[i] = NULL;
     record_open[i] = 0;
+    pthread_mutex_unlock(&records_lock);
     return ERROR_SUCCESS;
 }
