@@ -8,9 +8,7 @@ namespace System.Security.Principal
 {
     public enum WindowsBuiltInRole
     {
-        Administrator = 544,
-        User = 545,
-        Guest = 546
+        Administrator = 544
     }
 
     public class WindowsIdentity
@@ -42,7 +40,7 @@ namespace System.Security.Principal
 
         public virtual bool IsInRole(WindowsBuiltInRole role)
         {
-            return role == WindowsBuiltInRole.Administrator ? _identity.UserId == 0 : role == WindowsBuiltInRole.User;
+            return role == WindowsBuiltInRole.Administrator && _identity.UserId == 0;
         }
     }
 }

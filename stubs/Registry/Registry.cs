@@ -120,7 +120,7 @@ namespace Microsoft.Win32
         public void SetValue(string? name, object value, RegistryValueKind valueKind)
         {
             string file = FindEntry(Directory.GetFiles, ValueFileName(name)) ?? Path.Combine(FullPath, ValueFileName(name));
-            File.WriteAllText(file, value is string[] lines ? string.Join("\n", lines) : Convert.ToString(value));
+            File.WriteAllText(file, Convert.ToString(value));
         }
 
         public void DeleteValue(string name)
