@@ -49,6 +49,13 @@ namespace Tests
             Assert.Equal(0, CleanUpProgramFilesDir.Execute("1"));
             Assert.False(Directory.Exists(appDir));
             Assert.False(Directory.Exists(vendor));
+
+            // Outside the vendor's layout, the folder above APPDIR is not the vendor's and stays.
+            Make(@"D:\Data\Projects\CDM");
+            string projects = Make(@"D:\/Data/Projects/report.docx", file: true);
+            TestSession.Use(("APPDIR", @"D:\Data\Projects\CDM"));
+            Assert.Equal(0, CleanUpProgramFilesDir.Execute("1"));
+            Assert.True(File.Exists(projects));
         }
 
         private class FailingDeleteFileSystemHelper : FileSystemHelper, IFileSystemHelper
@@ -112,16 +119,23 @@ namespace Tests
         {
             File.WriteAllText("drivers.txt", "TelmeMexFsp+2.1.7 FILE_SYSTEM_DRIVER RUNNING\n");
             Environment.SetEnvironmentVariable("CDM_SC_DRIVERS", Path.Combine(Work, "drivers.txt"));
-            string dll = Make($@"C:\Users/alice/AppData\Local\Temp/TelmeMexFspTemp0/SxS\SxS.2.1.7/{Dll}", file: true);
             string install = Make("Install");
             SetMsiProperties(("CustomActionData", install));
 
+            // A user's own temp folder is not searched: its DLL would be loaded elevated.
+            string userDll = Make($@"C:\Users/alice/AppData\Local\Temp/TelmeMexFspTemp0/SxS\SxS.2.1.7/{Dll}", file: true);
+            var session = new TestSession();
+            Assert.Equal(0, TelmeMexFspDriverCleanupHandler.CleanupFirstTimeInstalls(session, install, new ProcessExecutor(), new FileSystemWrapper()));
+            Assert.Contains("INFO: No matching SxS folder with DLL found for version 2.1.7. Exiting.", session.Messages);
+            Assert.True(File.Exists(userDll));
+
+            string dll = Make($@"Temp/TelmeMexFspTemp0/SxS\SxS.2.1.7/{Dll}", file: true);
             Assert.Equal(0, TelmeMexFspDriverCleanupHandler.CleanupFirstTimeInstalls("1"));
             Assert.True(File.Exists(dll));
 
-            var session = new TestSession();
+            session = new TestSession();
             Assert.Equal(0, TelmeMexFspDriverCleanupHandler.CleanupFirstTimeInstalls(session, install, new ProcessExecutor(), new FileSystemWrapper()));
-            Assert.Contains(session.Messages, m => m.EndsWith(@"TelmeMexFspTemp0/SxS\SxS.2.1.7"));
+            Assert.Contains(@"INFO: Found TelmeMexFsp Driver Pack at location: Temp/TelmeMexFspTemp0/SxS\SxS.2.1.7", session.Messages);
             Assert.Contains("INFO: DLL unregistered successfully.", session.Messages);
             Environment.SetEnvironmentVariable("CDM_SC_DRIVERS", null);
         }
@@ -165,6 +179,21 @@ namespace Tests
 
             SetMsiProperties(("CDMV2_UNSUPPORTED_VERSION", ""));
             Assert.Equal(0, CheckV2UnsupportedVersionsHandler.Execute("1"));
+
+            // The explanation is shown to the user as an error.
+            var previous = CheckV2UnsupportedVersionsHandler.SessionFactory;
+            var session = new TestSession();
+            session.Properties["CDMV2_UNSUPPORTED_VERSION"] = "2.8";
+            CheckV2UnsupportedVersionsHandler.SessionFactory = _ => session;
+            try
+            {
+                Assert.Equal(1, CheckV2UnsupportedVersionsHandler.Execute("1"));
+                Assert.Contains(session.Messages, m => m.StartsWith("ERROR: Error: We have detected that you are currently running Cloud Drive Mapper 2.8."));
+            }
+            finally
+            {
+                CheckV2UnsupportedVersionsHandler.SessionFactory = previous;
+            }
         }
 
         [Theory]

@@ -56,6 +56,13 @@ namespace InstallerCustomActions.TelmeMexFsp
                 bool foundFileSystem = false;
                 foreach (string line in outputLinesDriver)
                 {
+                    // Each service's block starts with its name: state and type belong to that service.
+                    if (line.StartsWith("SERVICE_NAME:"))
+                    {
+                        driverVersion = null;
+                        foundRunning = false;
+                        foundFileSystem = false;
+                    }
                     if (Regex.IsMatch(line, @"^SERVICE_NAME:\s*TelmeMexFsp\+(.+)$"))
                     {
                         driverVersion = Regex.Match(line, @"^SERVICE_NAME:\s*TelmeMexFsp\+(.+)$").Groups[1].Value.Trim();
@@ -76,7 +83,7 @@ namespace InstallerCustomActions.TelmeMexFsp
                     }
                 }
 
-                if (string.IsNullOrEmpty(driverVersion))
+                if (string.IsNullOrEmpty(driverVersion) || !foundRunning || !foundFileSystem)
                 {
                     session.Log("No running TelmeMexFsp driver service found. Exiting.", MsiSession.InstallMessage.INFO);
                     return 0;
@@ -98,10 +105,10 @@ namespace InstallerCustomActions.TelmeMexFsp
 
                 string fullDLLPath = Path.Combine(finalDestinationSxS, "TelmeMexFsp-x64.dll");
                 session.Log("Unregistering DLL: " + fullDLLPath, MsiSession.InstallMessage.INFO);
-                string[] outputLinesUnregisterDLL = processExecutor.ExecuteCommandCaptureOutput("regsvr32.exe /u /s \"" + fullDLLPath + "\"");
-                if (outputLinesUnregisterDLL.Any(r => r.Contains("Error", StringComparison.OrdinalIgnoreCase)))
+                int unregisterExitCode = processExecutor.ExecuteCommandReturnExitCode("regsvr32.exe /u /s \"" + fullDLLPath + "\"");
+                if (unregisterExitCode != 0)
                 {
-                    session.Log("DLL unregistration failed: " + string.Join(Environment.NewLine, outputLinesUnregisterDLL), MsiSession.InstallMessage.ERROR);
+                    session.Log("DLL unregistration failed. Exit code: " + unregisterExitCode, MsiSession.InstallMessage.ERROR);
                 }
                 else
                 {
@@ -125,9 +132,13 @@ namespace InstallerCustomActions.TelmeMexFsp
         private static string FindMatchingTempFolder(IMsiSession session, string driverVersion, IFileSystem fs)
         {
             session.Log("Searching for matching SxS folder in Temp directories.", MsiSession.InstallMessage.INFO);
+            // Only the Windows temp folder, where TelmeMexFspMoveToTemp puts the driver pack, is
+            // searched: a user's temp folder is writable by that user, and the DLL found here is
+            // moved under the install path and loaded elevated.
+            string windowsTemp = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "Temp");
             foreach (string tempDir in GetAllTempDirectories())
             {
-                if (fs.DirectoryExists(tempDir))
+                if (tempDir == windowsTemp && fs.DirectoryExists(tempDir))
                 {
                     string[] iamFspTempDirs = fs.GetDirectories(tempDir, "TelmeMexFspTemp*", SearchOption.TopDirectoryOnly);
                     foreach (string iamFspTempDir in iamFspTempDirs)
