@@ -209,7 +209,7 @@ namespace Tests
 
             Set(Registry.CurrentUser, product, "LogLevel", "Info");
             Assert.Equal(0, RegCleanupCloudDriveMapperV3Hive.CleanupRegistryHive("1"));
-            Assert.Empty(Registry.CurrentUser.OpenSubKey(product)!.GetValueNames());
+            Assert.Null(Registry.CurrentUser.OpenSubKey(@"Software\TelmeMex"));
         }
 
         [Fact]

@@ -147,10 +147,11 @@ namespace InstallerCustomActions.Actions
         {
             string[] pathSegments = appPath.Split(new[] { '\\' }, StringSplitOptions.RemoveEmptyEntries);
 
-            if (pathSegments.Length > 2)
+            // Only the TelmeMex vendor folder directly above APPDIR is a candidate, never another ancestor.
+            if (pathSegments.Length > 2 && string.Equals(pathSegments[pathSegments.Length - 2], "TelmeMex", StringComparison.OrdinalIgnoreCase))
             {
                 string root = pathSegments[0] + "\\";
-                string telmeMexPath = _fileSystemHelper.CombinePath(root, pathSegments[1], pathSegments[2]);
+                string telmeMexPath = _fileSystemHelper.CombinePath(new[] { root }.Concat(pathSegments.Skip(1).Take(pathSegments.Length - 2)).ToArray());
 
                 if (_fileSystemHelper.DirectoryExists(telmeMexPath))
                 {

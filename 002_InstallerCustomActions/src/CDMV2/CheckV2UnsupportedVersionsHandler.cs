@@ -45,7 +45,7 @@ namespace InstallerCustomActions.CDMV2
                 $"If you would like to run Cloud Drive Mapper V2 and V3 together, " +
                 $"please remove {detectedVersion} and install Cloud Drive Mapper Legacy instead.";
 
-            session.Log(errorMessage, MsiSession.InstallMessage.INFO);
+            session.Log(errorMessage, MsiSession.InstallMessage.ERROR);
         }
 
         private static void LogException(IMsiSession session, Exception ex)

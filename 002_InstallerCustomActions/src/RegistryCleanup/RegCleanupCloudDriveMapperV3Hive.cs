@@ -4,8 +4,8 @@
  * and a real registry helper, then passes them to the public internal method, which also accepts
  * other IMsiSession and IRegistryHelper implementations. Any root that has an AutoAuth subkey is
  * left untouched. For other roots, every subkey and value is deleted, except that a LogLevel value
- * reading Debug or Trace is kept, and when nothing is kept the parent of the product key is
- * deleted if it has no subkeys. The first error on either root stops the loop and returns 1.
+ * reading Debug or Trace is kept, and when nothing is kept the product key is deleted, and its
+ * parent too if it has no subkeys. The first error on either root stops the loop and returns 1.
  */
 using InstallerCustomActions.Helpers;
 using System;
@@ -112,6 +112,9 @@ namespace InstallerCustomActions.RegistryCleanup
                     // Check and delete parent key if empty (except when preserving LogLevel)
                     if (!preserveLogLevel)
                     {
+                        // The emptied product key goes first, so that it does not keep its parent.
+                        registryHelper.DeleteRegistryKey(fullKeyPath);
+
                         // Cutting at the last backslash removes the final segment (the product
                         // key) and leaves the path of its parent.
                         var parentKeyPath = fullKeyPath.Substring(0, fullKeyPath.LastIndexOf('\\'));
