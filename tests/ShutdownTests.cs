@@ -1,6 +1,9 @@
 using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
 using CDM.Link;
 using InstallerCustomActions.Actions;
+using Microsoft.Win32;
 using Xunit;
 
 namespace Tests
@@ -35,11 +38,8 @@ namespace Tests
             base.Dispose();
         }
 
-        [Fact]
-        public void Shutdown_QuitsEveryRunningCore()
+        private string RunShutdown(out int exitCode)
         {
-            var tcpCore = StartCore(GrpcFolder);
-            var unixCore = StartCore(GrpcFolder + "/second", $"unix:{Work}/core.sock");
             var startInfo = new ProcessStartInfo(Built("001_CDM/src", "CDM.Control"), "shutdown")
             {
                 WorkingDirectory = Work,
@@ -49,11 +49,39 @@ namespace Tests
             using var control = Process.Start(startInfo)!;
             string output = control.StandardOutput.ReadToEnd();
             control.WaitForExit();
+            exitCode = control.ExitCode;
+            return output;
+        }
 
-            Assert.Equal(0, control.ExitCode);
+        [Fact]
+        public void Shutdown_QuitsEveryRunningCore()
+        {
+            // A core without a .grpc file is waited for, not taken as gone.
+            File.Copy("/bin/sleep", Path.Combine(Work, "CDMCore"));
+            using (var silentCore = Process.Start(Path.Combine(Work, "CDMCore"), "3"))
+            {
+                Assert.Contains("All instances of CDM are closed", RunShutdown(out int waited));
+                Assert.Equal(0, waited);
+                Assert.True(silentCore.HasExited);
+            }
+
+            // A profile that is not named after its account is found through the registry.
+            using (var shellFolders = Registry.Users.CreateSubKey(@"S-1-5-21-1001\Software\Microsoft\Windows\CurrentVersion\Explorer\Shell Folders"))
+            {
+                shellFolders.SetValue("Local AppData", Path.Combine(Work, "Profiles/root.CORP"), RegistryValueKind.String);
+            }
+
+            var tcpCore = StartCore(GrpcFolder);
+            var unixCore = StartCore(GrpcFolder + "/second", $"unix:{Work}/core.sock");
+            var profileCore = StartCore(@"Profiles/root.CORP/TelmeMex\Cloud Drive Mapper");
+
+            string output = RunShutdown(out int exitCode);
+
+            Assert.Equal(0, exitCode);
             Assert.Contains("All instances of CDM are closed", output);
             Assert.True(tcpCore.WaitForExit(5000));
             Assert.True(unixCore.WaitForExit(5000));
+            Assert.True(profileCore.WaitForExit(5000));
             Assert.Contains("OnUserQuit", tcpCore.StandardOutput.ReadToEnd());
         }
 
@@ -92,7 +120,7 @@ namespace Tests
         }
 
         [Fact]
-        public void CdmLink_ReachesACoreOverAUnixSocket()
+        public async Task CdmLink_ReachesACoreOverAUnixSocket()
         {
             var core = StartCore("core", $"unix:{Work}/core.sock");
 
@@ -101,6 +129,20 @@ namespace Tests
 
             Assert.True(core.WaitForExit(5000));
             Assert.Throws<Grpc.Core.RpcException>(() => new CdmLinkGrpc($"unix:{Work}/core.sock"));
+
+            // A busy core takes the connection but does not answer: the call gives up.
+            var busyCore = new TcpListener(IPAddress.Loopback, 0);
+            busyCore.Start();
+            try
+            {
+                var call = Task.Run(() => new CdmLinkGrpc($"127.0.0.1:{((IPEndPoint)busyCore.LocalEndpoint).Port}"));
+                var ex = await Assert.ThrowsAsync<Grpc.Core.RpcException>(() => call.WaitAsync(TimeSpan.FromSeconds(30)));
+                Assert.Equal(Grpc.Core.StatusCode.DeadlineExceeded, ex.StatusCode);
+            }
+            finally
+            {
+                busyCore.Stop();
+            }
         }
     }
 }

@@ -50,8 +50,8 @@ class ShutdownHandler
             var hosts = GetAllHosts();
             if (hosts.Count() == 0)
             {
-                Console.WriteLine("No active gRPC connections found. Shutdown was likely successful.");
-                return ExitCode.OK; // Nothing detected
+                // The processes above are still running: wait for them, then look again.
+                Console.WriteLine("No active gRPC connections found.");
             }
 
             // shutdown all instances
@@ -105,7 +105,14 @@ class ShutdownHandler
             }
         }
 
-        return hosts;
+        // Profiles not named after their account, or on another drive, are found through the
+        // registry's Local AppData folders.
+        foreach (var localAppDataPath in _localAppDataPaths)
+        {
+            hosts.AddRange(CdmLinkGrpc.SearchRunningCores(Path.Combine(localAppDataPath, PathHelpers.DefaultGrpcPath)) ?? new List<string>());
+        }
+
+        return hosts.Distinct().ToList();
     }
 
     private async Task SendQuitToHosts(List<string> hosts)

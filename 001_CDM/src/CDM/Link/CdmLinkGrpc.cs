@@ -11,6 +11,9 @@ namespace CDM.Link
     {
         Lanlalor.Cdm.Ui.InterfaceLink.InterfaceLinkClient? _grpcClient;
 
+        // A busy core does not answer: each call gives up after this, so that the caller can retry.
+        private static readonly TimeSpan CallTimeout = TimeSpan.FromSeconds(5);
+
 
         public static string ReadHostFromFile(string grpcFile)
         {
@@ -73,7 +76,7 @@ namespace CDM.Link
             {
                 Severity = severity,
                 Text = text,
-            });
+            }, deadline: DateTime.UtcNow.Add(CallTimeout));
         }
 
         public void OnUserQuit()
@@ -83,7 +86,7 @@ namespace CDM.Link
             _grpcClient.OnUserQuit(new Lanlalor.Cdm.Ui.UserQuitRequest
             {
 
-            });
+            }, deadline: DateTime.UtcNow.Add(CallTimeout));
         }
     }
 }
