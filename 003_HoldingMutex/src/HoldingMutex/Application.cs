@@ -29,7 +29,14 @@ namespace HoldingMutex
             using (Mutex mutex = new Mutex(false, globalMutexName))
             {
                 // Prevent duplicate run
-                mutex.WaitOne();
+                try
+                {
+                    mutex.WaitOne();
+                }
+                catch (AbandonedMutexException)
+                {
+                    // A previous instance ended without releasing it: the mutex is now ours.
+                }
 
                 try
                 {

@@ -47,6 +47,7 @@ namespace HoldingMutex
                 {
                     mutex.ReleaseMutex();
                 }
+                mutex?.Dispose();
             }
 
             return isMutexHeld;
