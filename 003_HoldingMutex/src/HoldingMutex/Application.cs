@@ -54,15 +54,15 @@ namespace HoldingMutex
         {
             System.Console.WriteLine("Waiting for MSI mutex...");
 
-            int number = 0;
+            int startChecks = 0;
 
             // Wait for MSIExec to start
             bool isMsiExecRunning = false;
             while (!isMsiExecRunning)
             {
-                number++;
+                startChecks++;
                 isMsiExecRunning = this.checkingMutex.IsMsiExecRunning();
-                if (number > 600)
+                if (startChecks > 600)
                 {
                     Console.WriteLine("Waiting for MSI mutex timed out.");
                     break;
@@ -71,13 +71,13 @@ namespace HoldingMutex
             }
 
             //wait for MSIExec to stop
-            bool isMsiExecStopped = true;
-            int number2 = 0;
-            while (isMsiExecStopped)
+            bool isMsiExecStillRunning = true;
+            int stopChecks = 0;
+            while (isMsiExecStillRunning)
             {
-                number2++;
-                isMsiExecStopped = this.checkingMutex.IsMsiExecRunning();
-                if (number2 > 600)
+                stopChecks++;
+                isMsiExecStillRunning = this.checkingMutex.IsMsiExecRunning();
+                if (stopChecks > 600)
                 {
                     Console.WriteLine("Waiting for MSI mutex to be released timed out.");
                     break;
