@@ -58,17 +58,17 @@ namespace InstallerCustomActions.AppData
 
                 foreach (var userDir in userDirs)
                 {
-                    var folder1 = fileSystemHelper.CombinePath(userDir, @"AppData\Local\TelmeMex\CloudDriveMapper-v3");
-                    var folder2 = fileSystemHelper.CombinePath(userDir, @"AppData\Local\TelmeMex\Cloud Drive Mapper");
-                    var folder3 = fileSystemHelper.CombinePath(userDir, @"AppData\Local\TelmeMex");
+                    var cdmV3Folder = fileSystemHelper.CombinePath(userDir, @"AppData\Local\TelmeMex\CloudDriveMapper-v3");
+                    var cdmFolder = fileSystemHelper.CombinePath(userDir, @"AppData\Local\TelmeMex\Cloud Drive Mapper");
+                    var telmeMexFolder = fileSystemHelper.CombinePath(userDir, @"AppData\Local\TelmeMex");
 
-                    DeleteDirectoryIfExists(session, fileSystemHelper, folder1);
-                    DeleteDirectoryIfExists(session, fileSystemHelper, folder2);
+                    DeleteDirectoryIfExists(session, fileSystemHelper, cdmV3Folder);
+                    DeleteDirectoryIfExists(session, fileSystemHelper, cdmFolder);
 
-                    // Only delete folder3 if it's empty
-                    if (fileSystemHelper.DirectoryExists(folder3) && fileSystemHelper.IsDirectoryEmpty(folder3))
+                    // Only delete the TelmeMex folder if it's empty
+                    if (fileSystemHelper.DirectoryExists(telmeMexFolder) && fileSystemHelper.IsDirectoryEmpty(telmeMexFolder))
                     {
-                        DeleteDirectoryIfExists(session, fileSystemHelper, folder3, logIfEmpty: true);
+                        DeleteDirectoryIfExists(session, fileSystemHelper, telmeMexFolder, logIfEmpty: true);
                     }
                 }
 
