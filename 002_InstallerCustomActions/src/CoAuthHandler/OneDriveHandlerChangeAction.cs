@@ -50,7 +50,7 @@ namespace InstallerCustomActions.CoAuthHandler
                 session.Log(@"Registry path found: HKCU\Software\SyncEngines\Providers\OneDrive", MsiSession.InstallMessage.INFO);
 
                 // Retrieve the current Handler value
-                var currentHandler = registryHelper.GetValue(@"Software\SyncEngines\Providers\OneDrive", "Handler") as string;
+                var currentHandler = registryHelper.GetValue(@"Software\SyncEngines\Providers\OneDrive", "Handler");
                 if (string.IsNullOrEmpty(currentHandler))
                 {
                     session.Log("Handler value not found.", MsiSession.InstallMessage.INFO);
