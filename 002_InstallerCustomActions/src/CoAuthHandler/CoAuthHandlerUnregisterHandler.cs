@@ -43,7 +43,7 @@ namespace InstallerCustomActions.CoAuthHandler
 
                 // Check if the CoAuthHandler CLSID is registered
                 bool isRegistered;
-                using (var classesRoot = Registry.ClassesRoot.OpenSubKey(@"CLSID\\{1fd0f480-ccf3-4596-b2de-e536e683241e}\\LocalServer32"))
+                using (var classesRoot = Registry.ClassesRoot.OpenSubKey(@"CLSID\{1fd0f480-ccf3-4596-b2de-e536e683241e}\LocalServer32"))
                 {
                     isRegistered = classesRoot != null;
                 }

@@ -65,7 +65,7 @@ namespace InstallerCustomActions.CoAuthHandler
                         session.Log("CoAuthHandler registered successfully.", MsiSession.InstallMessage.INFO);
 
                         // Verify registration
-                        using (var classesRoot = Registry.ClassesRoot.OpenSubKey(@"CLSID\\{1fd0f480-ccf3-4596-b2de-e536e683241e}\\LocalServer32"))
+                        using (var classesRoot = Registry.ClassesRoot.OpenSubKey(@"CLSID\{1fd0f480-ccf3-4596-b2de-e536e683241e}\LocalServer32"))
                         {
                             if (classesRoot != null)
                             {
