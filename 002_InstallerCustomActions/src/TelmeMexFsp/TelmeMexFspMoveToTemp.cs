@@ -126,9 +126,9 @@ namespace InstallerCustomActions.TelmeMexFsp
                 // Define target subdirectories.
                 var targetSubDirs = new List<string>
                 {
-                    Path.Combine("SxS"),
-                    Path.Combine("DriverDev"),
-                    Path.Combine("Drivers")
+                    "SxS",
+                    "DriverDev",
+                    "Drivers"
                 };
 
                 // Only include directories that exist.
