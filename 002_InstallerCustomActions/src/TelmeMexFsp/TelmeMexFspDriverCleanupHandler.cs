@@ -96,7 +96,7 @@ namespace InstallerCustomActions.TelmeMexFsp
                     return 0;
                 }
 
-                string finalDestinationSxS = Path.Combine(appPath, "SxS" + "\\SxS." + driverVersion);
+                string finalDestinationSxS = Path.Combine(appPath, "SxS\\SxS." + driverVersion);
                 session.Log("Found TelmeMexFsp Driver Pack at location: " + tempFolderWithMatchingDLL, MsiSession.InstallMessage.INFO);
                 session.Log("Moving folder back to AppPath: " + finalDestinationSxS, MsiSession.InstallMessage.INFO);
 
@@ -143,7 +143,7 @@ namespace InstallerCustomActions.TelmeMexFsp
                     string[] iamFspTempDirs = fs.GetDirectories(tempDir, "TelmeMexFspTemp*", SearchOption.TopDirectoryOnly);
                     foreach (string iamFspTempDir in iamFspTempDirs)
                     {
-                        string curTempFolder = Path.Combine(iamFspTempDir, "SxS" + "\\SxS." + driverVersion);
+                        string curTempFolder = Path.Combine(iamFspTempDir, "SxS\\SxS." + driverVersion);
                         string checkDLLPath = Path.Combine(curTempFolder, "TelmeMexFsp-x64.dll");
                         if (fs.FileExists(checkDLLPath))
                         {
