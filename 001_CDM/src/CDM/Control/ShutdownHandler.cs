@@ -62,8 +62,7 @@ class ShutdownHandler
             retry++;
         }
 
-        return ExitCode.ExecutionFailed
-            ;
+        return ExitCode.ExecutionFailed;
     }
 
     private List<string> GetAllHosts()
